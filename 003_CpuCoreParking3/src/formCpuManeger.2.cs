@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Melnezo.Quickcpu.Infrastructure.Management.Service;
 using Melnezo.Quickcpu.Infrastructure.Service;
 using Melnezo.Win32.Core;
 using CpuCoreParking3.Model;
@@ -17,7 +16,6 @@ using Processor.Management.Power;
 using Melnezo.Quickcpu.Infrastructure.Model;
 using Messages = Processor.Management.Power.Message;
 using Message = Processor.Management.Cpu.Service.Message;
-using Melnezo.Quickcpu.Infrastructure.Management;
 
 namespace CpuCoreParking3
 {
@@ -721,9 +719,9 @@ namespace CpuCoreParking3
                                 Invoke((MethodInvoker)(() => { InvalidateChartControl(((CpuCoreParking3.Controls.ChartControl)performaceCharts[0]), parkingStatus, coreIndex); }));
                                 
                                 if (parkingStatus == ParkingStatus.Parked)
-                                    activeCoresCounter++;
-                                else
                                     parkedCoresCounter++;
+                                else
+                                    activeCoresCounter++;
                             }
                         }
 

@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Melnezo.Quickcpu.Infrastructure.Model;
 using CpuCoreParking3.Controls;
-using CpuCoreParking3.Linker;
-using CpuCoreParking3.Manager;
 using CpuCoreParking3.Model;
 using Processor.Management.Cpu;
 using Processor.Management.Power;
@@ -17,9 +15,6 @@ using Processor.Management.Power.Message;
 using System.Linq.Expressions;
 using System.Reflection;
 using Processor.Management;
-using CpuCoreParking3.Controls.Dockable;
-using CpuCoreParking3.Blinker;
-using CpuCoreParking3.Updater;
 using Melnezo.Quickcpu.Infrastructure.Service.Message;
 using Melnezo.Quickcpu.Infrastructure.Service;
 
@@ -433,8 +428,16 @@ namespace CpuCoreParking3
 
         private bool IsDesktopSystem()
         {
-            if (SystemInformation.PowerStatus.BatteryChargeStatus == BatteryChargeStatus.NoSystemBattery)
+            try
             {
+                if (SystemInformation.PowerStatus.BatteryChargeStatus == BatteryChargeStatus.NoSystemBattery)
+                {
+                    return true;
+                }
+            }
+            catch (NotImplementedException)
+            {
+                // Mono reports no power status; such a machine is treated as on mains.
                 return true;
             }
             return false;
@@ -528,7 +531,7 @@ namespace CpuCoreParking3
                         var startApplicationTaskOnSystemStartupResponse = _systemService.StartApplicationTaskOnSystemStartup(Application.ExecutablePath.ToString(), _appParameter, _scheduledTaskName);
                         if (!startApplicationTaskOnSystemStartupResponse.Success)
                         {
-                            ShowException(startApplicationTaskOnSystemStartupResponse.Message, startApplicationTaskOnSystemStartupResponse.StrackTrace, "Error set application task on system startup");
+                            ShowException(startApplicationTaskOnSystemStartupResponse.Message, startApplicationTaskOnSystemStartupResponse.StackTrace, "Error set application task on system startup");
                         }
                     }
                     else
@@ -536,7 +539,7 @@ namespace CpuCoreParking3
                         var startApplicationTaskOnSystemStartupRemoveResponse = _systemService.StartApplicationTaskOnSystemStartupRemove(_scheduledTaskName);
                         if (!startApplicationTaskOnSystemStartupRemoveResponse.Success)
                         {
-                            ShowException(startApplicationTaskOnSystemStartupRemoveResponse.Message, startApplicationTaskOnSystemStartupRemoveResponse.StrackTrace, "Error removing application from task startup");
+                            ShowException(startApplicationTaskOnSystemStartupRemoveResponse.Message, startApplicationTaskOnSystemStartupRemoveResponse.StackTrace, "Error removing application from task startup");
                         }
                     }
 

@@ -346,7 +346,7 @@ namespace CpuCoreParking3
                     {
                         // A failed check is logged as an error even though it is a verbose-only
                         // diagnostic.
-                        _logger.Error("[V] - Check service status failed", status.Message, status.StrackTrace);
+                        _logger.Error("[V] - Check service status failed", status.Message, status.StackTrace);
                     }
                 }
             }

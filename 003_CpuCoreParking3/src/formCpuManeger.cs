@@ -1,13 +1,10 @@
-using Melnezo.Quickcpu.Infrastructure.Cache;
 using Melnezo.Quickcpu.Infrastructure.Extension;
 using Melnezo.Quickcpu.Infrastructure.Logging;
 using Melnezo.Quickcpu.Infrastructure.Service;
-using Melnezo.Quickcpu.Infrastructure.Util;
 using CpuCoreParking3.Controls;
 using Processor.Management.Cpu;
 using Processor.Management.Cpu.Service;
 using Processor.Management.Cpu.Service.Message;
-using Processor.Management.Model.Common;
 using Processor.Management.Power;
 using System;
 using System.ComponentModel;
@@ -19,9 +16,7 @@ using System.Windows.Forms;
 using System.Security.Principal;
 using Processor.Management.Cpu.Model;
 using Melnezo.Quickcpu.Infrastructure.Service.Message;
-using Processor.Management.Cpu.Model.SensorStatus;
 using CpuCoreParking3.Properties;
-using Melnezo.Quickcpu.Infrastructure.UI;
 
 namespace CpuCoreParking3
 {

@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace CpuCoreParking3
+{
+    // SKELETON: completed by its issue.
+    public partial class FormCpuChartOptions : Form
+    {
+        public FormCpuChartOptions()
+        {
+        }
+    }
+}

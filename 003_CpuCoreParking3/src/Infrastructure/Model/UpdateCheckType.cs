@@ -1,0 +1,7 @@
+namespace Melnezo.Quickcpu.Infrastructure.Model
+{
+    public enum UpdateCheckType
+    {
+        Application
+    }
+}

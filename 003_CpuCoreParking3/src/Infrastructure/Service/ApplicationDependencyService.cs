@@ -1,0 +1,67 @@
+using System;
+using MelneZo.CommonTypes;
+using Melnezo.Quickcpu.Infrastructure.Service.Message;
+using Melnezo.Win32.Core;
+
+namespace Melnezo.Quickcpu.Infrastructure.Service
+{
+    /// <summary>
+    /// Reads and starts the Windows services the application depends on, through sc.
+    /// </summary>
+    public class ApplicationDependencyService
+    {
+        private const string WmiServiceName = "Winmgmt";
+
+        public ServiceStatusResponse IsWmiServiceRunning()
+        {
+            return QueryService(WmiServiceName);
+        }
+
+        public ServiceStatusResponse IsApplicationServiceRunning()
+        {
+            return QueryService(Ring0.Driver.ServiceName);
+        }
+
+        public Response StartWmiService()
+        {
+            var response = new Response();
+            try
+            {
+                string output;
+                response.Success = ToolRunner.Run("sc", $"start {WmiServiceName}", out output) == 0;
+                response.Message = output.Trim();
+            }
+            catch (Exception ex)
+            {
+                response.Message = ex.Message;
+                response.StackTrace = ex.StackTrace;
+            }
+            return response;
+        }
+
+        private static ServiceStatusResponse QueryService(string serviceName)
+        {
+            var response = new ServiceStatusResponse();
+            try
+            {
+                string output;
+                response.Success = ToolRunner.Run("sc", $"query {serviceName}", out output) == 0;
+                response.Message = output.Trim();
+                foreach (var line in output.Split('\n'))
+                {
+                    var parts = line.Split(':');
+                    if (parts.Length == 2 && parts[0].Trim() == "STATE")
+                    {
+                        response.IsServiceRunning = parts[1].Trim().EndsWith("RUNNING");
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                response.Message = ex.Message;
+                response.StackTrace = ex.StackTrace;
+            }
+            return response;
+        }
+    }
+}

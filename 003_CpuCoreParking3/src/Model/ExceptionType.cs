@@ -1,0 +1,7 @@
+namespace CpuCoreParking3.Model
+{
+    public enum ExceptionType
+    {
+        Error
+    }
+}

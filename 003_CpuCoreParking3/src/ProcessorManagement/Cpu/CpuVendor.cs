@@ -1,0 +1,10 @@
+namespace Processor.Management.Cpu
+{
+    public enum CpuVendor
+    {
+        Unknown,
+        Intel,
+        Amd,
+        AMD = Amd
+    }
+}

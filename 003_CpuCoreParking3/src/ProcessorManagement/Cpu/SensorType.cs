@@ -1,0 +1,13 @@
+namespace Processor.Management.Cpu
+{
+    public enum SensorType
+    {
+        Clock,
+        Multiplier,
+        Temperature,
+        Load,
+        Power,
+        Residency,
+        Voltage
+    }
+}

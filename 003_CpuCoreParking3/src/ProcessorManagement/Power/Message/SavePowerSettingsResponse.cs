@@ -1,0 +1,8 @@
+using MelneZo.CommonTypes;
+
+namespace Processor.Management.Power.Message
+{
+    public class SavePowerSettingsResponse : Response
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Processor.Management.Power
+{
+    public enum PowerStateType
+    {
+        AC,
+        DC
+    }
+}
