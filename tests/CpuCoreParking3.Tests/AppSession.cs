@@ -1,0 +1,194 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Melnezo.Quickcpu.Infrastructure.Service;
+
+namespace CpuCoreParking3.Tests
+{
+    /// <summary>
+    /// The one UI thread that every form of the tests lives on.
+    /// </summary>
+    public static class Ui
+    {
+        private static readonly Control _marshal = StartUiThread();
+
+        public static T Invoke<T>(Func<T> func)
+        {
+            return (T)_marshal.Invoke(func);
+        }
+
+        public static void Invoke(Action action)
+        {
+            _marshal.Invoke(action);
+        }
+
+        // For a click that opens a modal dialog: the UI thread stays in the dialog's loop.
+        public static void Post(Action action)
+        {
+            _marshal.BeginInvoke(action);
+        }
+
+        public static void WaitUntil(Func<bool> condition, int timeoutMs = 30000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!Invoke(condition))
+            {
+                if (DateTime.UtcNow > deadline)
+                {
+                    throw new TimeoutException("The condition was not met in time.");
+                }
+                Thread.Sleep(100);
+            }
+        }
+
+        public static TForm WaitForForm<TForm>(int timeoutMs = 30000) where TForm : Form
+        {
+            TForm found = null;
+            WaitUntil(() => (found = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible)) != null, timeoutMs);
+            return found;
+        }
+
+        public static void CloseDialog(Form dialog, DialogResult result = DialogResult.OK)
+        {
+            Invoke(() => dialog.DialogResult = result);
+            WaitUntil(() => !dialog.Visible);
+        }
+
+        private static Control StartUiThread()
+        {
+            Control marshal = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                marshal = new Control();
+                marshal.CreateControl();
+                ready.Set();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
+            ready.Wait();
+            return marshal;
+        }
+    }
+
+    /// <summary>
+    /// One run of the real main window with fresh stand-in state, driven as a user drives it.
+    /// </summary>
+    public sealed class AppSession : IDisposable
+    {
+        public static readonly string RepoRoot = FindRepoRoot();
+
+        public string StateDir { get; }
+        public formCpuManeger Form { get; private set; }
+
+        public AppSession(string cpu = "intel")
+        {
+            StateDir = Path.Combine(Path.GetTempPath(), "qc-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(StateDir);
+            Environment.SetEnvironmentVariable("STUBS_STATE_DIR", StateDir);
+            Environment.SetEnvironmentVariable("RING0_CPU", cpu);
+            var bin = Path.Combine(RepoRoot, "stubs", "bin");
+            var path = Environment.GetEnvironmentVariable("PATH");
+            if (!path.StartsWith(bin))
+            {
+                Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+            }
+            new AppSettingsManager().Reset();
+        }
+
+        /// <summary>
+        /// Shows the main window and waits until its loading has finished.
+        /// </summary>
+        public formCpuManeger Start()
+        {
+            Ui.Post(() =>
+            {
+                Form = new formCpuManeger();
+                Form.Show();
+            });
+            Ui.WaitUntil(() => Form != null && (Form.IsDisposed || Loaded));
+            if (Form.IsDisposed)
+            {
+                throw new InvalidOperationException("The main window closed while loading.");
+            }
+            return Form;
+        }
+
+        public T Get<T>(string field)
+        {
+            return (T)typeof(formCpuManeger).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
+        }
+
+        public string Text(string control)
+        {
+            return Ui.Invoke(() => Get<Control>(control).Text);
+        }
+
+        /// <summary>
+        /// Clicks a button or menu item without waiting, so a modal dialog it opens can be handled.
+        /// </summary>
+        public void Click(string control)
+        {
+            Ui.Post(() =>
+            {
+                var target = typeof(formCpuManeger).GetField(control, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
+                target.GetType().GetMethod("PerformClick").Invoke(target, null);
+            });
+        }
+
+        /// <summary>
+        /// Calls a handler the Designer wires, or another private method, without waiting.
+        /// </summary>
+        public void Post(string method, params object[] arguments)
+        {
+            Ui.Post(() => Method(method).Invoke(Form, arguments));
+        }
+
+        public object Call(string method, params object[] arguments)
+        {
+            return Ui.Invoke(() => Method(method).Invoke(Form, arguments));
+        }
+
+        public void Dispose()
+        {
+            Ui.Invoke(() =>
+            {
+                foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    form.Close();
+                }
+            });
+            Ui.WaitUntil(() => Application.OpenForms.Count == 0);
+        }
+
+        private bool Loaded
+        {
+            get
+            {
+                return Get<bool>("_queryProcessorRealTimeDataIsRunning")
+                    && Get<ToolStripMenuItem>("settingsToolStripMenuItem").Enabled
+                    && !Get<PictureBox>("pictureBox1").Visible;
+            }
+        }
+
+        private static MethodInfo Method(string name)
+        {
+            return typeof(formCpuManeger).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic);
+        }
+
+        private static string FindRepoRoot()
+        {
+            var directory = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(directory, "stubs", "bin")))
+            {
+                directory = Path.GetDirectoryName(directory);
+            }
+            return directory;
+        }
+    }
+}
