@@ -184,7 +184,7 @@ namespace CpuCoreParking3.Tests
         private static string FindRepoRoot()
         {
             var directory = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(directory, "stubs", "bin")))
+            while (!File.Exists(Path.Combine(directory, "stubs", "run")))
             {
                 directory = Path.GetDirectoryName(directory);
             }
