@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 
 namespace Melnezo.Quickcpu.Infrastructure.Service
@@ -7,6 +8,14 @@ namespace Melnezo.Quickcpu.Infrastructure.Service
     /// </summary>
     public class AppSettingsManager : ApplicationSettingsBase
     {
+        // Every instance reloads when any of them saves, so a dialog's changes reach the main form.
+        private static event Action _saved;
+
+        public AppSettingsManager()
+        {
+            _saved += Reload;
+        }
+
         [UserScopedSetting, DefaultSettingValue("-1052689")]
         public int ChartBackgroundColorBottomEnabled
         {
@@ -233,14 +242,14 @@ namespace Melnezo.Quickcpu.Infrastructure.Service
         public void UpgradeApplicationSettings()
         {
             Upgrade();
-            this[nameof(AppSettingsUpgradeComplete)] = true;
-            Save();
+            SaveSetting(nameof(AppSettingsUpgradeComplete), true);
         }
 
         private void SaveSetting(string name, object value)
         {
             this[name] = value;
             Save();
+            _saved?.Invoke();
         }
     }
 }
