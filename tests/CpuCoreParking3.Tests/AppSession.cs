@@ -98,7 +98,10 @@ namespace CpuCoreParking3.Tests
             {
                 Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
             }
-            new AppSettingsManager().Reset();
+            // Under Mono, Reset restores nothing until a setting has been read.
+            var settings = new AppSettingsManager();
+            _ = settings.CpuGraphSizeType;
+            settings.Reset();
         }
 
         /// <summary>

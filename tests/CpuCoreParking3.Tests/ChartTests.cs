@@ -15,7 +15,7 @@ namespace CpuCoreParking3.Tests
         [Fact]
         public void EachLogicalProcessorHasAChartNamedWithItsCoreAndState()
         {
-            using (var s = NewSession())
+            using (var s = new AppSession())
             {
                 s.Start();
                 var charts = WaitForCharts(s);
@@ -32,7 +32,7 @@ namespace CpuCoreParking3.Tests
         [Fact]
         public void TheParkingCountsShowEveryCoreEnabled()
         {
-            using (var s = NewSession())
+            using (var s = new AppSession())
             {
                 s.Start();
                 var charts = WaitForCharts(s);
@@ -44,7 +44,7 @@ namespace CpuCoreParking3.Tests
         [Fact]
         public void CustomSizeRebuildsTheChartsAtThatSize()
         {
-            using (var s = NewSession())
+            using (var s = new AppSession())
             {
                 s.Start();
                 var before = WaitForCharts(s);
@@ -59,7 +59,7 @@ namespace CpuCoreParking3.Tests
         [Fact]
         public void DynamicSizeFitsTheChartsToThePanel()
         {
-            using (var s = NewSession())
+            using (var s = new AppSession())
             {
                 s.Start();
                 var start = WaitForCharts(s);
@@ -80,7 +80,7 @@ namespace CpuCoreParking3.Tests
         [Fact]
         public void CustomColoursForEnabledCoresRepaintTheirCharts()
         {
-            using (var s = NewSession())
+            using (var s = new AppSession())
             {
                 s.Start();
                 var before = WaitForCharts(s);
@@ -118,7 +118,7 @@ namespace CpuCoreParking3.Tests
         [Fact]
         public void CancelInTheChartDialogsChangesNothing()
         {
-            using (var s = NewSession())
+            using (var s = new AppSession())
             {
                 s.Start();
                 var before = WaitForCharts(s);
@@ -185,16 +185,6 @@ namespace CpuCoreParking3.Tests
                 chart.DropValuesThatDoNotFit();
                 Assert.Equal(Enumerable.Range(15, 6).Select(i => (decimal)i), chart.Values);
             });
-        }
-
-        private static AppSession NewSession()
-        {
-            var session = new AppSession();
-            // Under Mono, Reset (as AppSession calls it) restores nothing until a setting has been read.
-            var settings = new AppSettingsManager();
-            _ = settings.CpuGraphSizeType;
-            settings.Reset();
-            return session;
         }
 
         private static int LogicalCores(AppSession s)
