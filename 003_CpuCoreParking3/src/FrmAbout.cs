@@ -1,12 +1,14 @@
 using System.Windows.Forms;
+using Melnezo.Quickcpu.Infrastructure.Service;
 
 namespace CpuCoreParking3
 {
-    // SKELETON: completed by its issue.
     public partial class FrmAbout : Form
     {
         public FrmAbout()
         {
+            InitializeComponent();
+            lblVersion.Text = $"Version {new VersionManager().GetApplicationVersionString()}";
         }
     }
 }
