@@ -173,9 +173,8 @@ namespace CpuCoreParking3.Tests
         {
             get
             {
-                return Get<bool>("_queryProcessorRealTimeDataIsRunning")
-                    && Get<ToolStripMenuItem>("settingsToolStripMenuItem").Enabled
-                    && !Get<PictureBox>("pictureBox1").Visible;
+                // The menus read as disabled while a modal dialog is open, so they are no sign here.
+                return Get<bool>("_queryProcessorRealTimeDataIsRunning") && !Get<PictureBox>("pictureBox1").Visible;
             }
         }
 
