@@ -119,11 +119,11 @@ namespace Processor.Management.Cpu.Service
         {
             if (!_maxCpuFrequency.HasValue)
             {
-                var watch = Stopwatch.StartNew();
                 if (!CpuBase.Rdmsr64(0, Tsc, out ulong first))
                 {
                     return 0;
                 }
+                var watch = Stopwatch.StartNew();
                 Thread.Sleep(100);
                 if (!CpuBase.Rdmsr64(0, Tsc, out ulong second))
                 {
