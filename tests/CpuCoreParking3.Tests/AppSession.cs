@@ -112,7 +112,12 @@ namespace CpuCoreParking3.Tests
             Ui.Post(() =>
             {
                 Form = new formCpuManeger();
+                // Mono's Show pumps messages, so the loading thread's Invokes could run while Show still
+                // walks the controls; the Designer's Load handler therefore runs once Show is done.
+                var load = (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), Form, "formCpuManeger_Load");
+                Form.Load -= load;
                 Form.Show();
+                load(Form, EventArgs.Empty);
             });
             Ui.WaitUntil(() => Form != null && (Form.IsDisposed || Loaded));
             if (Form.IsDisposed)
