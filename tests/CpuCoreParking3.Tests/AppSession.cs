@@ -57,6 +57,11 @@ namespace CpuCoreParking3.Tests
             WaitUntil(() => !dialog.Visible);
         }
 
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
         private static Control StartUiThread()
         {
             Control marshal = null;
@@ -129,7 +134,7 @@ namespace CpuCoreParking3.Tests
 
         public T Get<T>(string field)
         {
-            return (T)typeof(formCpuManeger).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
+            return Ui.Field<T>(Form, field);
         }
 
         public string Text(string control)
@@ -144,7 +149,7 @@ namespace CpuCoreParking3.Tests
         {
             Ui.Post(() =>
             {
-                var target = typeof(formCpuManeger).GetField(control, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
+                var target = Get<object>(control);
                 target.GetType().GetMethod("PerformClick").Invoke(target, null);
             });
         }

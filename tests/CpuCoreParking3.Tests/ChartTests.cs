@@ -89,13 +89,13 @@ namespace CpuCoreParking3.Tests
                 var dialog = Ui.WaitForForm<FormCpuChartColorOption>();
                 Ui.Invoke(() =>
                 {
-                    Field<CheckBox>(dialog, "chkCustomEnabled").Checked = true;
+                    Ui.Field<CheckBox>(dialog, "chkCustomEnabled").Checked = true;
                     // What the colour buttons' handler does with the colour picked in the ColorDialog.
                     foreach (var button in new[] { "btnBackgroundBottomEnabled", "btnBackgroundTopEnabled", "btnHorizontalGridEnabled", "btnVerticalGridEnabled" })
                     {
-                        Field<Button>(dialog, button).BackColor = chosen;
+                        Ui.Field<Button>(dialog, button).BackColor = chosen;
                     }
-                    Field<Button>(dialog, "btnOk").PerformClick();
+                    Ui.Field<Button>(dialog, "btnOk").PerformClick();
                 });
                 var after = WaitForCharts(s, before);
                 Ui.WaitUntil(() => after.All(c => c.PerfChartStyle.BackgroundColorBottom.ToArgb() == chosen.ToArgb()));
@@ -128,9 +128,9 @@ namespace CpuCoreParking3.Tests
                 var sizeDialog = Ui.WaitForForm<FormCpuChartOptions>();
                 Ui.Invoke(() =>
                 {
-                    Field<RadioButton>(sizeDialog, "rbCustom").Checked = true;
-                    Field<NumericUpDown>(sizeDialog, "numWidth").Value = 120;
-                    Field<Button>(sizeDialog, "btnCancel").PerformClick();
+                    Ui.Field<RadioButton>(sizeDialog, "rbCustom").Checked = true;
+                    Ui.Field<NumericUpDown>(sizeDialog, "numWidth").Value = 120;
+                    Ui.Field<Button>(sizeDialog, "btnCancel").PerformClick();
                 });
                 Ui.WaitUntil(() => !sizeDialog.Visible);
 
@@ -138,9 +138,9 @@ namespace CpuCoreParking3.Tests
                 var colorDialog = Ui.WaitForForm<FormCpuChartColorOption>();
                 Ui.Invoke(() =>
                 {
-                    Field<CheckBox>(colorDialog, "chkCustomParked").Checked = true;
-                    Field<Button>(colorDialog, "btnAvgLineParked").BackColor = Color.Lime;
-                    Field<Button>(colorDialog, "btnCancel").PerformClick();
+                    Ui.Field<CheckBox>(colorDialog, "chkCustomParked").Checked = true;
+                    Ui.Field<Button>(colorDialog, "btnAvgLineParked").BackColor = Color.Lime;
+                    Ui.Field<Button>(colorDialog, "btnCancel").PerformClick();
                 });
                 Ui.WaitUntil(() => !colorDialog.Visible);
 
@@ -217,20 +217,15 @@ namespace CpuCoreParking3.Tests
             var dialog = Ui.WaitForForm<FormCpuChartOptions>();
             Ui.Invoke(() =>
             {
-                Field<RadioButton>(dialog, option).Checked = true;
+                Ui.Field<RadioButton>(dialog, option).Checked = true;
                 if (width > 0)
                 {
-                    Field<NumericUpDown>(dialog, "numWidth").Value = width;
-                    Field<NumericUpDown>(dialog, "numHeight").Value = height;
+                    Ui.Field<NumericUpDown>(dialog, "numWidth").Value = width;
+                    Ui.Field<NumericUpDown>(dialog, "numHeight").Value = height;
                 }
-                Field<Button>(dialog, "btnOk").PerformClick();
+                Ui.Field<Button>(dialog, "btnOk").PerformClick();
             });
             Ui.WaitUntil(() => !dialog.Visible);
-        }
-
-        private static T Field<T>(Form form, string name)
-        {
-            return (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace CpuCoreParking3.Tests
                     session.Click("checkForUpdateToolStripMenuItem");
                     var dialog = Ui.WaitForForm<FormUpdate>();
                     Assert.Equal(status, ControlText(dialog, "lblStatus"));
-                    Assert.Equal(link, Ui.Invoke(() => Field(dialog, "lnkUpdate").Visible));
+                    Assert.Equal(link, Ui.Invoke(() => Ui.Field<Control>(dialog, "lnkUpdate").Visible));
                     Ui.CloseDialog(dialog);
                 }
             }
@@ -127,21 +127,16 @@ namespace CpuCoreParking3.Tests
 
                 session.Click("applicationLogsToolStripMenuItem");
                 var dialog = Ui.WaitForForm<FormApplicationLogs>();
-                var log = (TextBox)Field(dialog, "txtLog");
+                var log = Ui.Field<TextBox>(dialog, "txtLog");
                 Assert.Contains("[V] - App init complete", Ui.Invoke(() => log.Text).Substring(before));
                 Assert.True(Ui.Invoke(() => log.ReadOnly && log.Multiline));
                 Ui.CloseDialog(dialog);
             }
         }
 
-        private static Control Field(Form form, string name)
-        {
-            return (Control)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-        }
-
         private static string ControlText(Form form, string name)
         {
-            return Ui.Invoke(() => Field(form, name).Text);
+            return Ui.Invoke(() => Ui.Field<Control>(form, name).Text);
         }
 
         // The stand-in writes one JSON object of strings a line.
