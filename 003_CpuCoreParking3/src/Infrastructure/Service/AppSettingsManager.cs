@@ -8,12 +8,47 @@ namespace Melnezo.Quickcpu.Infrastructure.Service
     /// </summary>
     public class AppSettingsManager : ApplicationSettingsBase
     {
+        // Mono refuses to write the settings file while another thread reads it, so every access takes one lock.
+        private static readonly object _fileLock = new object();
+
         // Every instance reloads when any of them saves, so a dialog's changes reach the main form.
         private static event Action _saved;
 
         public AppSettingsManager()
         {
-            _saved += Reload;
+            _saved += () =>
+            {
+                lock (_fileLock)
+                {
+                    Reload();
+                }
+            };
+        }
+
+        public override object this[string propertyName]
+        {
+            get
+            {
+                lock (_fileLock)
+                {
+                    return base[propertyName];
+                }
+            }
+            set
+            {
+                lock (_fileLock)
+                {
+                    base[propertyName] = value;
+                }
+            }
+        }
+
+        public override void Save()
+        {
+            lock (_fileLock)
+            {
+                base.Save();
+            }
         }
 
         [UserScopedSetting, DefaultSettingValue("-1052689")]
