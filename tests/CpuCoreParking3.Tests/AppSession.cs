@@ -71,6 +71,8 @@ namespace CpuCoreParking3.Tests
                 marshal = new Control();
                 marshal.CreateControl();
                 ready.Set();
+                // Under Mono a loading thread's Invoke can fail inside the UI thread; that must not end it.
+                Application.ThreadException += (sender, e) => Console.Error.WriteLine(e.Exception);
                 Application.Run();
             });
             thread.SetApartmentState(ApartmentState.STA);
