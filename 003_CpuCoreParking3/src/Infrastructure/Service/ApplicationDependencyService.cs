@@ -1,4 +1,3 @@
-using System;
 using MelneZo.CommonTypes;
 using Melnezo.Quickcpu.Infrastructure.Service.Message;
 using Melnezo.Win32.Core;
@@ -25,41 +24,21 @@ namespace Melnezo.Quickcpu.Infrastructure.Service
         public Response StartWmiService()
         {
             var response = new Response();
-            try
-            {
-                string output;
-                response.Success = ToolRunner.Run("sc", $"start {WmiServiceName}", out output) == 0;
-                response.Message = output.Trim();
-            }
-            catch (Exception ex)
-            {
-                response.Message = ex.Message;
-                response.StackTrace = ex.StackTrace;
-            }
+            ToolRunner.Run("sc", $"start {WmiServiceName}", response);
             return response;
         }
 
         private static ServiceStatusResponse QueryService(string serviceName)
         {
             var response = new ServiceStatusResponse();
-            try
+            ToolRunner.Run("sc", $"query {serviceName}", response);
+            foreach (var line in response.Message.Split('\n'))
             {
-                string output;
-                response.Success = ToolRunner.Run("sc", $"query {serviceName}", out output) == 0;
-                response.Message = output.Trim();
-                foreach (var line in output.Split('\n'))
+                var parts = line.Split(':');
+                if (parts.Length == 2 && parts[0].Trim() == "STATE")
                 {
-                    var parts = line.Split(':');
-                    if (parts.Length == 2 && parts[0].Trim() == "STATE")
-                    {
-                        response.IsServiceRunning = parts[1].Trim().EndsWith("RUNNING");
-                    }
+                    response.IsServiceRunning = parts[1].Trim().EndsWith("RUNNING");
                 }
-            }
-            catch (Exception ex)
-            {
-                response.Message = ex.Message;
-                response.StackTrace = ex.StackTrace;
             }
             return response;
         }

@@ -1,4 +1,3 @@
-using System;
 using MelneZo.CommonTypes;
 using Melnezo.Quickcpu.Infrastructure.Service.Message;
 using Melnezo.Win32.Core;
@@ -12,38 +11,24 @@ namespace Melnezo.Quickcpu.Infrastructure.Service
     {
         public Response StartApplicationTaskOnSystemStartup(string exePath, string parameter, string taskName)
         {
-            return RunTool("schtasks", $"/Create /F /SC ONLOGON /RL HIGHEST /TN \"{taskName}\" /TR \"\\\"{exePath}\\\" {parameter}\"", new Response());
+            var response = new Response();
+            ToolRunner.Run("schtasks", $"/Create /F /SC ONLOGON /RL HIGHEST /TN \"{taskName}\" /TR \"\\\"{exePath}\\\" {parameter}\"", response);
+            return response;
         }
 
         public Response StartApplicationTaskOnSystemStartupRemove(string taskName)
         {
-            return RunTool("schtasks", $"/Delete /F /TN \"{taskName}\"", new Response());
+            var response = new Response();
+            ToolRunner.Run("schtasks", $"/Delete /F /TN \"{taskName}\"", response);
+            return response;
         }
 
         public RebuildRegistyCacheResponse RebuildRegistyCache()
         {
             var response = new RebuildRegistyCacheResponse();
-            RunTool("lodctr", "/R", response);
-            return response;
-        }
-
-        private static Response RunTool(string fileName, string arguments, Response response)
-        {
-            try
+            if (ToolRunner.Run("lodctr", "/R", response))
             {
-                string output;
-                response.Success = ToolRunner.Run(fileName, arguments, out output) == 0;
-                response.Message = output.Trim();
-                if (response is RebuildRegistyCacheResponse rebuild)
-                {
-                    rebuild.Output = response.Message;
-                }
-            }
-            catch (Exception ex)
-            {
-                response.Success = false;
-                response.Message = ex.Message;
-                response.StackTrace = ex.StackTrace;
+                response.Output = response.Message;
             }
             return response;
         }
