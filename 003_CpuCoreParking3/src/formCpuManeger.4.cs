@@ -12,9 +12,9 @@ namespace CpuCoreParking3
     public partial class formCpuManeger: Form
     {
         /// <summary>
-        /// Fills the current, minimum and maximum label for each temperature sensor, then shows the
-        /// hottest current value as the package temperature. Returns without touching the UI when
-        /// the chip reports no temperature sensors.
+        /// Fills the current, minimum and maximum columns of each temperature sensor's row, then
+        /// shows the hottest current value as the package temperature. Returns without touching
+        /// the UI when the chip reports no temperature sensors.
         /// </summary>
         private void QueryAmdTTemperatureSensors()
         {
@@ -27,29 +27,17 @@ namespace CpuCoreParking3
             {
                 var sensor = cpuTemperatureSensors[i];
                 // Invoke blocks this worker thread until the UI thread has applied the text, so
-                // labels are updated one sensor at a time and in sensor order.
+                // rows are updated one sensor at a time and in sensor order.
                 Invoke(new MethodInvoker(delegate
                 {
-                    // Labels are found by name prefix plus sensor index. For example, sensor index
-                    // 2 finds the label named current prefix + "2". Controls.Find with true
-                    // searches nested children, so labels inside panels are found too.
-                    var currentTemperatureControl = groupCpuTemperature.Controls.Find(string.Format("{0}{1}", _currentCpuTemperatureLabelName, sensor.Index.ToString()), true);
-                    var minimumTemperatureControl = groupCpuTemperature.Controls.Find(string.Format("{0}{1}", _minimumCpuTemperatureLabelName, sensor.Index.ToString()), true);
-                    var maximumTemperatureControl = groupCpuTemperature.Controls.Find(string.Format("{0}{1}", _maximumCpuTemperatureLabelName, sensor.Index.ToString()), true);
-
-                    // A sensor with no matching label is skipped, so the chip may report more
-                    // sensors than labels were built for.
-                    if (currentTemperatureControl != null && currentTemperatureControl.Length != 0)
+                    // Rows are keyed by sensor name when the temperature list is built. A sensor
+                    // with no row is skipped.
+                    var item = lstTemp.Items.Find(sensor.Name, true).SingleOrDefault();
+                    if (item != null)
                     {
-                        currentTemperatureControl[0].Text = ConvertTemperatureValue(sensor.Value);
-                    }
-                    if (minimumTemperatureControl != null && minimumTemperatureControl.Length != 0)
-                    {
-                        minimumTemperatureControl[0].Text = ConvertTemperatureValue(sensor.Min);
-                    }
-                    if (maximumTemperatureControl != null && maximumTemperatureControl.Length != 0)
-                    {
-                        maximumTemperatureControl[0].Text = ConvertTemperatureValue(sensor.Max);
+                        item.SubItems[1].Text = ConvertTemperatureValue(sensor.Value);
+                        item.SubItems[2].Text = ConvertTemperatureValue(sensor.Min);
+                        item.SubItems[3].Text = ConvertTemperatureValue(sensor.Max);
                     }
                 }));
             }

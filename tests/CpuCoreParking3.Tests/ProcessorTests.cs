@@ -113,6 +113,8 @@ namespace CpuCoreParking3.Tests
                 Assert.Matches(@"^\d+°C$", s.Text("lblPackageTemperature"));
                 Assert.Equal("CPU Total", Rows(s, "lstUtil")[0][0]);
                 Assert.False(Ui.Invoke(() => s.Get<Label>("lblPowerCpuPackage").Visible || s.Get<Label>("lblPowerCpuCores").Visible));
+                s.Click("temperatureUnitToolStripItemFahrenheit");
+                Ui.WaitUntil(() => Rows(s, "lstTemp").Take(2).All(r => r.Skip(1).All(c => c.EndsWith("°F"))));
             }
         }
 
