@@ -74,8 +74,8 @@ namespace CpuCoreParking3
                 if (_cpu.Sensors != null &&
                     _cpu.Sensors.Count > 0)
                 {
-                    ISensor busSensor = _cpu.Sensors.Where(s => s.SensorType == SensorType.Clock).First();
-                    ISensor multiplierSensor = _cpu.Sensors.Where(s => s.SensorType == SensorType.Multiplier).First();
+                    ISensor busSensor = _cpu.Sensors.Where(s => s.SensorType == SensorType.Clock).FirstOrDefault();
+                    ISensor multiplierSensor = _cpu.Sensors.Where(s => s.SensorType == SensorType.Multiplier).FirstOrDefault();
 
                     Invoke((MethodInvoker)(() =>
                     {
@@ -114,13 +114,13 @@ namespace CpuCoreParking3
         private void QueryAmdKBusAndMultiplierSensors()
         {
             if (_cpu != null && 
-                _cpu.Vendor == CpuVendor.Intel)
+                _cpu.Vendor == CpuVendor.Amd)
             {
                 if (_cpu.Sensors != null && 
                     _cpu.Sensors.Count > 0)
                 {
-                    ISensor busSensor = _cpu.Sensors.Where(s => s.SensorType == SensorType.Clock).First();
-                    ISensor multiplierSensor = _cpu.Sensors.Where(s => s.SensorType == SensorType.Multiplier).First();
+                    ISensor busSensor = _cpu.Sensors.Where(s => s.SensorType == SensorType.Clock).FirstOrDefault();
+                    ISensor multiplierSensor = _cpu.Sensors.Where(s => s.SensorType == SensorType.Multiplier).FirstOrDefault();
 
                     Invoke((MethodInvoker)(() =>
                     {
@@ -614,14 +614,14 @@ namespace CpuCoreParking3
             VerboseLog("Processing pfp");
             try
             {
-                PerformanceCounter perfCounterCpu = new PerformanceCounter();
+                using PerformanceCounter perfCounterCpu = new PerformanceCounter();
                 perfCounterCpu.CategoryName = "Processor Information";
                 perfCounterCpu.CounterName = "% Processor Time";
                 // Processor Information instances are named "group,index", so this is group 0,
                 // processor 0.
                 perfCounterCpu.InstanceName = $"0,{"0"}";
 
-                PerformanceCounter performanceCounterPs = new PerformanceCounter();
+                using PerformanceCounter performanceCounterPs = new PerformanceCounter();
                 performanceCounterPs.CategoryName = "Processor Information";
                 performanceCounterPs.CounterName = "Parking Status";
                 performanceCounterPs.InstanceName = $"0,{"0"}";
@@ -743,6 +743,11 @@ namespace CpuCoreParking3
                 {
                     _logger.Error("Error initializing performance UI controls", ex);
                     ShowException(ex, ExceptionType.Error, "Error initializing performance UI controls");
+                }
+                finally
+                {
+                    listOfCountersCpuCoreTime.ForEach(counter => counter.Dispose());
+                    listOfCountersParkingStatus.ForEach(counter => counter.Dispose());
                 }
             }, _queryCpuDataCancellationToken);
         }

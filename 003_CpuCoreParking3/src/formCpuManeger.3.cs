@@ -108,9 +108,9 @@ namespace CpuCoreParking3
             // Polling is stopped before the driver is unloaded, and the pause lets the background
             // loops exit before the form closes, so they do not touch disposed controls or an
             // unloaded driver.
+            Thread.Sleep(1000);
             _processorInformationProvider.UnloadDriver();
 
-            Thread.Sleep(1000);
             Close();
         }
 

@@ -215,9 +215,6 @@ namespace CpuCoreParking3
 
         private void formCpuManeger_FormClosed(object sender, FormClosedEventArgs e)
         {
-            // The driver is unloaded before the polling loops are told to stop, so a poll that is
-            // still running may read after the unload.
-            _processorInformationProvider.UnloadDriver();
             // This flag is cleared before the cancellation tokens fire, so loops that check either
             // one will end.
             _queryProcessorRealTimeDataIsRunning = false;
@@ -233,6 +230,8 @@ namespace CpuCoreParking3
             catch (Exception)
             {
             }
+            // Unloaded only after the pause, so no poll that is still running reads through it.
+            _processorInformationProvider.UnloadDriver();
         }
         private void temperatureUnitToolStripItem_CheckedChanged(object sender, EventArgs e)
         {
@@ -267,7 +266,7 @@ namespace CpuCoreParking3
 
         private void applicationLogsToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            var formLogger = new FormApplicationLogs()
+            using var formLogger = new FormApplicationLogs()
             {
                 StartPosition = FormStartPosition.CenterParent
             };
@@ -357,7 +356,7 @@ namespace CpuCoreParking3
 
         private void configureCStateToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            var cStateConfigDialog = new FormCStateConfiguration
+            using var cStateConfigDialog = new FormCStateConfiguration
             {
                 StartPosition = FormStartPosition.CenterParent
             };

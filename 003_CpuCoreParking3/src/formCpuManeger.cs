@@ -508,8 +508,16 @@ namespace CpuCoreParking3
                 catch (Exception e)
                 {
                     _logger.Error("Error initializing controls", e);
-                    ShowException(e, "Error initializing controls");
-                    this.Close();
+                    // A form that is already closed (No to the WMI question) has no handle to
+                    // invoke on and needs neither the dialog nor the close.
+                    if (IsHandleCreated)
+                    {
+                        this.Invoke(new MethodInvoker(() =>
+                        {
+                            ShowException(e, "Error initializing controls");
+                            this.Close();
+                        }));
+                    }
                 }
             }));
 
