@@ -235,7 +235,7 @@ namespace CpuCoreParking3
 
                 if (selectedPowerScheme != null)
                 {
-                    _processorPowerManager.SetActiveSchemeG(selectedPowerScheme.SchemeGuid);
+                    _processorPowerManager.SetActiveScheme(selectedPowerScheme.SchemeGuid);
                 }
             }
         }
@@ -460,7 +460,7 @@ namespace CpuCoreParking3
             CreatePerformanceCounterChartControls();
 
             //Everything is repainted on creation.
-            InitializeCpuGrahpColorScheme();
+            InitializeCpuGraphColorScheme();
 
             //Initialize
             InitializePerformanceCounterChartControls();
@@ -491,7 +491,7 @@ namespace CpuCoreParking3
                     else if (afterCpuGraphSizeOptionType == CpuGraphSizeOptionType.Custom)
                     {
                         //Check whether the user changed graph size options.
-                        if (_cpuGraphtWidth != _appSettingManager.CpuGraphWidth || _cpuGraphHeight != _appSettingManager.CpuGraphHeight)
+                        if (_cpuGraphWidth != _appSettingManager.CpuGraphWidth || _cpuGraphHeight != _appSettingManager.CpuGraphHeight)
                         {
                             InvalidateCpuGraphControls();
                         }
@@ -528,7 +528,7 @@ namespace CpuCoreParking3
 
                     if (((ToolStripMenuItem)sender).Checked)
                     {
-                        var startApplicationTaskOnSystemStartupResponse = _systemService.StartApplicationTaskOnSystemStartup(Application.ExecutablePath.ToString(), _appParameter, _scheduledTaskName);
+                        var startApplicationTaskOnSystemStartupResponse = _systemService.StartApplicationTaskOnSystemStartup(Application.ExecutablePath, _appParameter, _scheduledTaskName);
                         if (!startApplicationTaskOnSystemStartupResponse.Success)
                         {
                             ShowException(startApplicationTaskOnSystemStartupResponse.Message, startApplicationTaskOnSystemStartupResponse.StackTrace, "Error set application task on system startup");
@@ -805,27 +805,27 @@ namespace CpuCoreParking3
                 QueryIntelBusAndMultiplierSensors();
                 QueryIntelCpuCStateSensors();
             }
-            else if (_cpu.Vendor == CpuVendor.AMD)
+            else if (_cpu.Vendor == CpuVendor.Amd)
             {
                 switch (_cpu.Family)
                 {
-                    case 0x0F:
+                    case (uint)AmdCpuFamily.OpteronFamilyFh:
                         QueryAmdTTemperatureSensors();
                         QueryCpuLoadSensors();
                         break;
-                    case 0x10:
-                    case 0x11:
-                    case 0x12:
-                    case 0x14:
-                    case 0x15:
-                    case 0x16:
+                    case (uint)AmdCpuFamily.K10:
+                    case (uint)AmdCpuFamily.K11:
+                    case (uint)AmdCpuFamily.K12:
+                    case (uint)AmdCpuFamily.K14:
+                    case (uint)AmdCpuFamily.K15:
+                    case (uint)AmdCpuFamily.K16:
                         QueryAmdKTemperatureSensors();
                         QueryAmdClockSensors();
                         QueryCpuLoadSensors();                        
                         break;
-                    // The 0x17 family reads no load sensors on this path, unlike the other AMD
+                    // The Zen family reads no load sensors on this path, unlike the other AMD
                     // families.
-                    case 0x17:
+                    case (uint)AmdCpuFamily.Zen:
                         QueryAmdZenTemperatureSensors();
                         QueryAmdVoltageSensors();
                         QueryAmdZenCpuAndCoresPowerSensors();

@@ -8,7 +8,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Melnezo.Quickcpu.Infrastructure.Service;
+using Melnezo.Quickcpu.Infrastructure.Service.Message;
 using Melnezo.Win32.Core;
+using CpuCoreParking3.Controls;
 using CpuCoreParking3.Model;
 using Processor.Management;
 using Processor.Management.Cpu;
@@ -42,12 +44,12 @@ namespace CpuCoreParking3
                 Invoke((MethodInvoker)(() =>
                 {
                     lblL1dataCache.Text = cacheResponse.CpuCacheL1Data;
-                    lblL1InstructionCache.Text = cacheResponse.CpuCacheL1Instaruction;
+                    lblL1InstructionCache.Text = cacheResponse.CpuCacheL1Instruction;
                     lblL2Cache.Text = cacheResponse.CpuCacheL2;
                     lblL3Cache.Text = cacheResponse.CpuCacheL3;
 
                     lblL1dataCacheWays.Text = cacheResponse.CpuCacheL1DataWays;
-                    lblL1InstructionCacheWays.Text = cacheResponse.CpuCacheL1InstaructionWays;
+                    lblL1InstructionCacheWays.Text = cacheResponse.CpuCacheL1InstructionWays;
                     lblL2CacheWays.Text = cacheResponse.CpuCacheL2Ways;
                     lblL3CacheWays.Text = cacheResponse.CpuCacheL3Ways;
                 }));
@@ -94,7 +96,7 @@ namespace CpuCoreParking3
                                 string[] busClockArray = busClockValue.Split('.');
 
                                 if (busClockArray.Length > 1)
-                                    busClockValue = string.Format("{0}.{1}", busClockArray[0], new string(busClockArray[1].ToArray().Take(2).ToArray()));
+                                    busClockValue = string.Format("{0}.{1}", busClockArray[0], new string(busClockArray[1].Take(2).ToArray()));
                             }
 
                             string multiplierValue = "0";
@@ -134,7 +136,7 @@ namespace CpuCoreParking3
                                 string[] busClockArray = busClockValue.Split('.');
 
                                 if (busClockArray.Length > 1)
-                                    busClockValue = string.Format("{0}.{1}", busClockArray[0], new string(busClockArray[1].ToArray().Take(2).ToArray()));
+                                    busClockValue = string.Format("{0}.{1}", busClockArray[0], new string(busClockArray[1].Take(2).ToArray()));
                             }
 
                             string multiplierValue = "0";
@@ -162,7 +164,7 @@ namespace CpuCoreParking3
             int cpuFrequencyScalingIndex = _processorPowerManager.GetCpuFrequencyScalingIndex(powerState);
             int cpuTurboBoostIndex = _processorPowerManager.GetCpuTurboBoostIndex(powerState);
             string labelCpuCoreParkingIndex = cpuCoreParkingIndex.ToString();
-            string labelCpuFrequecyScaling = cpuFrequencyScalingIndex.ToString();
+            string labelCpuFrequencyScaling = cpuFrequencyScalingIndex.ToString();
             string labelCurrentTurboBoostIndex = cpuTurboBoostIndex.ToString();
 
             // Core Parking Index
@@ -175,8 +177,8 @@ namespace CpuCoreParking3
             Invoke((MethodInvoker)(() => { trackCpuCoreParking.Value = cpuCoreParkingIndex; }));
 
             // Frequency Scaling Index
-            Invoke((MethodInvoker)(() => { lblFrequencyScalingIndex.Text = $"{labelCpuFrequecyScaling}%"; }));
-            Invoke((MethodInvoker)(() => { lblCurrentFrequencyScalingIndex.Text = $"{labelCpuFrequecyScaling}%"; }));
+            Invoke((MethodInvoker)(() => { lblFrequencyScalingIndex.Text = $"{labelCpuFrequencyScaling}%"; }));
+            Invoke((MethodInvoker)(() => { lblCurrentFrequencyScalingIndex.Text = $"{labelCpuFrequencyScaling}%"; }));
             Invoke((MethodInvoker)(() => { trackFrequencyScaling.Value = cpuFrequencyScalingIndex; }));
 
             // Turbo Boost Index
@@ -295,7 +297,7 @@ namespace CpuCoreParking3
                 {
                     _appSettingManager.UpgradeApplicationSettings();
                     if (_appSettingManager.StartAppOnSystemStartup)
-                        _systemService.StartApplicationTaskOnSystemStartup(Application.ExecutablePath.ToString(), _appParameter, _scheduledTaskName);
+                        _systemService.StartApplicationTaskOnSystemStartup(Application.ExecutablePath, _appParameter, _scheduledTaskName);
                 }
 
                 // An existing Run key forces the startup setting on, so the menu below reflects
@@ -351,7 +353,6 @@ namespace CpuCoreParking3
             {
                 string[] appArguments = Environment.GetCommandLineArgs();
                 if (appArguments != null &&
-                    appArguments.Length > 0 &&
                     appArguments.Length == 2 &&
                     appArguments[1] == _appParameter)
                 {
@@ -383,7 +384,7 @@ namespace CpuCoreParking3
 
                     Version applicationVersion = Assembly.GetExecutingAssembly().GetName().Version;
                     string applicationID = _registryManager.GetApplicationInstallIdFromRegistry();
-                    Melnezo.Quickcpu.Infrastructure.Service.Message.IsUpdateAvailableResponse updateAvailableResponse = _updateManager.IsUpdateAvailable(new Guid(applicationID), applicationVersion, UpdateCheckType.Application, _appSettingManager.StartAppOnSystemStartup, (int)_cpuIdInformation.Vendor, _cpuIdInformation.Family, _cpuIdInformation.Model, _cpuIdInformation.ModelEx, _cpuIdInformation.Stepping);
+                    IsUpdateAvailableResponse updateAvailableResponse = _updateManager.IsUpdateAvailable(new Guid(applicationID), applicationVersion, UpdateCheckType.Application, _appSettingManager.StartAppOnSystemStartup, (int)_cpuIdInformation.Vendor, _cpuIdInformation.Family, _cpuIdInformation.Model, _cpuIdInformation.ModelEx, _cpuIdInformation.Stepping);
                     // Stored whether or not an update is found.
                     _updateAvailableResponse = updateAvailableResponse;
 
@@ -404,14 +405,11 @@ namespace CpuCoreParking3
                             {
                                 if (updateAvailableResponse.Details.ApplicationVersion != null)
                                 {
-                                    if (updateAvailableResponse.Details.ApplicationVersion != null)
-                                    {
-                                        toolLblVersion.Text = toolLblVersion.Text + " /";
-                                        toolLblNewVersion.Visible = true;
-                                        toolLblNewVersion.Text = $"New version: {updateAvailableResponse.Details.ApplicationVersion}";
-                                        // Kept for later use by the new-version link.
-                                        _appUpdateUrl = updateAvailableResponse.Details.UpdateUrl;
-                                    }
+                                    toolLblVersion.Text = toolLblVersion.Text + " /";
+                                    toolLblNewVersion.Visible = true;
+                                    toolLblNewVersion.Text = $"New version: {updateAvailableResponse.Details.ApplicationVersion}";
+                                    // Kept for later use by the new-version link.
+                                    _appUpdateUrl = updateAvailableResponse.Details.UpdateUrl;
                                 }
                             }
                         }));
@@ -485,7 +483,7 @@ namespace CpuCoreParking3
         private void SavePowerSettings(PowerStateType powerState, int coreParkingIndex, int frequencyScalingIndex, int turboBoostIndex)
         {
             Messages.SavePowerSettingsRequest request = new Messages.SavePowerSettingsRequest();
-            request.CpuCoreParkingIndex = coreParkingIndex; ;
+            request.CpuCoreParkingIndex = coreParkingIndex;
             request.CpuFrequencyScalingIndex = frequencyScalingIndex;
             request.CpuTurboBoostIndex = turboBoostIndex;
             request.PowerState = powerState;
@@ -516,41 +514,41 @@ namespace CpuCoreParking3
             int numberOfCores = _cpuBasicInformation.NumberOfLogicalCores;
 
             int cpuChartWidth = 0;
-            int cpuCharHeight= 0;
+            int cpuChartHeight = 0;
             // Values outside the three known options fall back to the default size.
             CpuGraphSizeOptionType cpuChartOption =  (CpuGraphSizeOptionType)_appSettingManager.CpuGraphSizeType;
 
             if (cpuChartOption == CpuGraphSizeOptionType.Default)
             {
                 cpuChartWidth = _appSettingManager.DefaultCpuGrapgWidth;
-                cpuCharHeight = _appSettingManager.DefaultCpuGraphHeight;
+                cpuChartHeight = _appSettingManager.DefaultCpuGraphHeight;
             }
             else if (cpuChartOption == CpuGraphSizeOptionType.Custom)
             {
                 cpuChartWidth = _appSettingManager.CpuGraphWidth;
-                cpuCharHeight = _appSettingManager.CpuGraphHeight;
+                cpuChartHeight = _appSettingManager.CpuGraphHeight;
             }
             else if (cpuChartOption == CpuGraphSizeOptionType.Dynamic)
             {
                 Size dynamicCpuChartSize = this.CalculateCpuGraphSize();
                 cpuChartWidth = dynamicCpuChartSize.Width;
-                cpuCharHeight = dynamicCpuChartSize.Height;
+                cpuChartHeight = dynamicCpuChartSize.Height;
             }
             else
             {
                 cpuChartWidth = _appSettingManager.DefaultCpuGrapgWidth;
-                cpuCharHeight = _appSettingManager.DefaultCpuGraphHeight;
+                cpuChartHeight = _appSettingManager.DefaultCpuGraphHeight;
             }
 
-            _cpuGraphtWidth = cpuChartWidth;
-            _cpuGraphHeight = cpuCharHeight;
+            _cpuGraphWidth = cpuChartWidth;
+            _cpuGraphHeight = cpuChartHeight;
 
             for (int coreIndex = 0; coreIndex < numberOfCores; coreIndex++)
             {
                 // The chart name built here is how the sampling loop finds the chart for each
                 // core.
-                Control performanceCounter = this.CreatePerformanceChartForCore(coreIndex, cpuChartWidth, cpuCharHeight);
-                Invoke((MethodInvoker)(() => { pnlCpuChart1.Controls.Add((Control)performanceCounter); }));
+                Control performanceCounter = this.CreatePerformanceChartForCore(coreIndex, cpuChartWidth, cpuChartHeight);
+                Invoke((MethodInvoker)(() => { pnlCpuChart1.Controls.Add(performanceCounter); }));
             }
         }
 
@@ -577,17 +575,17 @@ namespace CpuCoreParking3
             else if (_numberOfLogicalCores > 6 && _numberOfLogicalCores <= 14)
             {
                 cpuChartHeight = 55;
-                int rows = (int)Math.Ceiling((double)_numberOfLogicalCores / 2d);
+                int rows = (int)Math.Ceiling(_numberOfLogicalCores / 2d);
                 int totalSpacesWidth = 6 * rows;
-                cpuChartWidth = (pnlCpuChartWidth - totalSpacesWidth) / (rows);
+                cpuChartWidth = (pnlCpuChartWidth - totalSpacesWidth) / rows;
                 cpuGraph = new Size(cpuChartWidth, cpuChartHeight);
             }
             else if (_numberOfLogicalCores > 14 && _numberOfLogicalCores < 21)
             {
                 cpuChartHeight = 35;
-                int rows = (int)Math.Ceiling((double)_numberOfLogicalCores / 3d);
+                int rows = (int)Math.Ceiling(_numberOfLogicalCores / 3d);
                 int totalSpacesWidth = 6 * rows;
-                cpuChartWidth = (pnlCpuChartWidth - totalSpacesWidth) / (rows);
+                cpuChartWidth = (pnlCpuChartWidth - totalSpacesWidth) / rows;
                 cpuGraph = new Size(cpuChartWidth, cpuChartHeight);
             }
             else if (_numberOfLogicalCores > 21)
@@ -619,12 +617,12 @@ namespace CpuCoreParking3
                 perfCounterCpu.CounterName = "% Processor Time";
                 // Processor Information instances are named "group,index", so this is group 0,
                 // processor 0.
-                perfCounterCpu.InstanceName = $"0,{"0"}";
+                perfCounterCpu.InstanceName = "0,0";
 
                 using PerformanceCounter performanceCounterPs = new PerformanceCounter();
                 performanceCounterPs.CategoryName = "Processor Information";
                 performanceCounterPs.CounterName = "Parking Status";
-                performanceCounterPs.InstanceName = $"0,{"0"}";
+                performanceCounterPs.InstanceName = "0,0";
 
                 // The first NextValue call opens the counter, so a missing category or instance
                 // surfaces here, inside the try.
@@ -637,7 +635,7 @@ namespace CpuCoreParking3
             {
                 _logger.Error("Probe for init performance counters failed", ex);
                 _logger.Information("Trying to rebuild counter data");
-                Melnezo.Quickcpu.Infrastructure.Service.Message.RebuildRegistyCacheResponse rebuildResponse = _systemService.RebuildRegistyCache();
+                RebuildRegistryCacheResponse rebuildResponse = _systemService.RebuildRegistryCache();
                 _logger.Information($"Rebuild perf counter data success status: {rebuildResponse.Success.ToString()}");
        
                 string rebuildOutput = "n/a";
@@ -702,21 +700,21 @@ namespace CpuCoreParking3
                             // The lookup relies on the chart name "<base id><index>" set in
                             // CreatePerformanceChartForCore. A core without a chart is skipped and
                             // not counted.
-                            Control[] performaceCharts = pnlCpuChart1.Controls.Find($"{_performanceCounterBaseID}{coreIndex.ToString()}", true);
+                            Control[] performanceCharts = pnlCpuChart1.Controls.Find($"{_performanceCounterBaseID}{coreIndex.ToString()}", true);
 
-                            if (performaceCharts != null &&
-                                performaceCharts.Length > 0)
+                            if (performanceCharts != null &&
+                                performanceCharts.Length > 0)
                             {                                
                                 // Invoke blocks until the delegate has run, so the shared loop
                                 // variable still holds this iteration's index. An asynchronous
                                 // call would read a later index. The counter itself is read on the
                                 // UI thread.
-                                Invoke((MethodInvoker)(() => { ((CpuCoreParking3.Controls.ChartControl)performaceCharts[0]).AddValue((decimal)listOfCountersCpuCoreTime[coreIndex].NextValue()); }));
+                                Invoke((MethodInvoker)(() => { ((ChartControl)performanceCharts[0]).AddValue((decimal)listOfCountersCpuCoreTime[coreIndex].NextValue()); }));
 
                                 // Only a reading exactly equal to the Parked value counts as
                                 // parked; any other reading counts as active.
                                 ParkingStatus parkingStatus = (listOfCountersParkingStatus[coreIndex].NextValue() == (float)ParkingStatus.Parked) ? ParkingStatus.Parked : ParkingStatus.Active;
-                                Invoke((MethodInvoker)(() => { InvalidateChartControl(((CpuCoreParking3.Controls.ChartControl)performaceCharts[0]), parkingStatus, coreIndex); }));
+                                Invoke((MethodInvoker)(() => { InvalidateChartControl((ChartControl)performanceCharts[0], parkingStatus, coreIndex); }));
                                 
                                 if (parkingStatus == ParkingStatus.Parked)
                                     parkedCoresCounter++;
@@ -881,10 +879,10 @@ namespace CpuCoreParking3
         {
             // The chart Name must keep the same "<base id><index>" pattern that the sampling loop
             // searches for.
-            Control control = new CpuCoreParking3.Controls.ChartControl()
+            Control control = new ChartControl()
             {
                 BorderStyle = Border3DStyle.Flat,
-                ScaleMode = CpuCoreParking3.Controls.ScaleMode.Absolute,
+                ScaleMode = ScaleMode.Absolute,
                 PerfChartStyle =
                 {
                     AntiAliasing = true,

@@ -20,7 +20,7 @@ namespace CpuCoreParking3
         /// </summary>
         private void CreateProcessorClockControlsForAmdKCpu()
         {
-            if (_cpu.Vendor == CpuVendor.AMD)
+            if (_cpu.Vendor == CpuVendor.Amd)
             {
                 CreateClockGroup();
                 CreateCpuClockList();
@@ -79,7 +79,7 @@ namespace CpuCoreParking3
                 var sensor = tempSensors[i];
                 // The sensor name is both the shown text and the item key, so later updates can
                 // find the row by name. Two sensors with the same name would share a key.
-                var item = new ListViewItem(sensor.Name.ToString())
+                var item = new ListViewItem(sensor.Name)
                 {
                     Name = sensor.Name
                 };
@@ -103,7 +103,7 @@ namespace CpuCoreParking3
             for (int i = 0; i < clockSensors.Count; i++)
             {
                 var sensor = clockSensors[i];
-                var item = new ListViewItem(sensor.Name.ToString())
+                var item = new ListViewItem(sensor.Name)
                 {
                     Name = sensor.Name
                 };
@@ -125,7 +125,7 @@ namespace CpuCoreParking3
             for (int i = 0; i < voltageSensors.Count; i++)
             {
                 var sensor = voltageSensors[i];
-                var item = new ListViewItem(sensor.Name.ToString())
+                var item = new ListViewItem(sensor.Name)
                 {
                     Name = sensor.Name
                 };
@@ -147,7 +147,7 @@ namespace CpuCoreParking3
             for (int i = 0; i < powerSensors.Count; i++)
             {
                 var sensor = powerSensors[i];
-                var item = new ListViewItem(sensor.Name.ToString())
+                var item = new ListViewItem(sensor.Name)
                 {
                     Name = sensor.Name
                 };
@@ -172,7 +172,7 @@ namespace CpuCoreParking3
 
         private void CreateProcessorUtilizationSensorControlsForAmdTCpu()
         {
-            if (_cpu.Vendor == CpuVendor.AMD)
+            if (_cpu.Vendor == CpuVendor.Amd)
             {
                 CreateLoadGroup();
                 CreateCpuLoadList();
@@ -181,7 +181,7 @@ namespace CpuCoreParking3
 
         private void CreateProcessorUtilizationSensorControlsForAmdKCpu()
         {
-            if (_cpu.Vendor == CpuVendor.AMD)
+            if (_cpu.Vendor == CpuVendor.Amd)
             {
                 CreateLoadGroup();
                 CreateCpuLoadList();
@@ -201,7 +201,7 @@ namespace CpuCoreParking3
             for (int i = 0; i < loadSensors.Count; i++)
             {
                 var sensor = loadSensors[i];
-                var item = new ListViewItem(sensor.Name.ToString())
+                var item = new ListViewItem(sensor.Name)
                 {
                     Name = sensor.Name
                 };

@@ -259,14 +259,14 @@ namespace CpuCoreParking3
         {
             if (_cpu != null && _cpu.Vendor == CpuVendor.Intel && _cpu.CStateEnabled)
             {
-                var cpuLoadSensors = _cpu.Sensors.Where(s => s.SensorType == SensorType.Residency).ToList();
-                if (cpuLoadSensors == null || cpuLoadSensors.Count < 1)
+                var cpuResidencySensors = _cpu.Sensors.Where(s => s.SensorType == SensorType.Residency).ToList();
+                if (cpuResidencySensors == null || cpuResidencySensors.Count < 1)
                 {
                     return;
                 }
-                for (int i = 0; i < cpuLoadSensors.Count; i++)
+                for (int i = 0; i < cpuResidencySensors.Count; i++)
                 {
-                    var sensor = cpuLoadSensors[i];
+                    var sensor = cpuResidencySensors[i];
                     if (sensor != null)
                     {
                         Invoke(new MethodInvoker(delegate
@@ -537,12 +537,12 @@ namespace CpuCoreParking3
         {
             if (_cpu != null && _cpu.Vendor == CpuVendor.Intel && _cpu.CStateEnabled)
             {
-                var cpuLoadSensors = _cpu.Sensors.Where(s => s.SensorType == SensorType.Residency).ToList();
-                if (cpuLoadSensors == null || cpuLoadSensors.Count < 1)
+                var cpuResidencySensors = _cpu.Sensors.Where(s => s.SensorType == SensorType.Residency).ToList();
+                if (cpuResidencySensors == null || cpuResidencySensors.Count < 1)
                 {
                     return;
                 }
-                if (cpuLoadSensors.Count == 1)
+                if (cpuResidencySensors.Count == 1)
                 {
                     toolStripCStateResidency.Visible = true;
                     toolStripCStateResidency.Enabled = true;
@@ -555,7 +555,7 @@ namespace CpuCoreParking3
                     toolStripCStateConfigure.Enabled = true;
                     toolStripCStateConfigure.Visible = true;
                 }
-                if (cpuLoadSensors.Count == 2)
+                if (cpuResidencySensors.Count == 2)
                 {
                     toolStripCStateResidency.Visible = true;
                     toolStripCStateResidency.Enabled = true;
@@ -574,7 +574,7 @@ namespace CpuCoreParking3
                     toolStripCStateConfigure.Enabled = true;
                     toolStripCStateConfigure.Visible = true;
                 }
-                if (cpuLoadSensors.Count == 3)
+                if (cpuResidencySensors.Count == 3)
                 {
                     toolStripCStateResidency.Visible = true;
                     toolStripCStateResidency.Enabled = true;
@@ -601,7 +601,7 @@ namespace CpuCoreParking3
                 }
                 // With four or more sensors, the configure item also depends on
                 // CStateSettingsEnabled. With one to three sensors it is always shown.
-                if (cpuLoadSensors.Count > 3)
+                if (cpuResidencySensors.Count > 3)
                 {
                     toolStripCStateResidency.Visible = true;
                     toolStripCStateResidency.Enabled = true;

@@ -85,7 +85,7 @@ namespace CpuCoreParking3
         private CancellationToken _queryCpuDataCancellationToken;
         private CancellationToken _queryCpuSensorsCancellationToken;
 
-        private int _cpuGraphtWidth;
+        private int _cpuGraphWidth;
         private int _cpuGraphHeight;
 
         private int _numberOfCores;
@@ -340,7 +340,7 @@ namespace CpuCoreParking3
                  Screen.AllScreens.Max(s => s.Bounds.Height));
         }
 
-        private void InitializeCpuGrahpColorScheme()
+        private void InitializeCpuGraphColorScheme()
         {
             VerboseLog("Init visual data");
             // Stored settings hold colors as ARGB integers and are rebuilt here with
@@ -443,7 +443,7 @@ namespace CpuCoreParking3
                     InitializeApplicationSettings();
                     InitializeHardwareSensors();
                     InitializeProcessorBasicInformation();
-                    InitializeCpuGrahpColorScheme();
+                    InitializeCpuGraphColorScheme();
                     InitializePowerState();
                     InitializeCpuData();
                     InitializeCpuPerformanceData();

@@ -217,7 +217,7 @@ namespace CpuCoreParking3.Tests
                 Assert.False(manager.GetAllPowerSchemes().Success);
                 Assert.Null(manager.GetActivePowerSchemeName());
                 Assert.Equal(refusal, Assert.Throws<InvalidOperationException>(() => manager.GetCpuCoreParkingIndex(PowerStateType.AC)).Message);
-                Assert.Throws<InvalidOperationException>(() => manager.SetActiveSchemeG(Guid.NewGuid()));
+                Assert.Throws<InvalidOperationException>(() => manager.SetActiveScheme(Guid.NewGuid()));
             }
             using (new FakePowerCfg("Power Scheme GUID: 381b4222-f694-41f0-9685-ff5bb260df2e  (Balanced)\r\n", 0))
             {

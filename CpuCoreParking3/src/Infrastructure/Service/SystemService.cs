@@ -23,9 +23,9 @@ namespace Melnezo.Quickcpu.Infrastructure.Service
             return response;
         }
 
-        public RebuildRegistyCacheResponse RebuildRegistyCache()
+        public RebuildRegistryCacheResponse RebuildRegistryCache()
         {
-            var response = new RebuildRegistyCacheResponse();
+            var response = new RebuildRegistryCacheResponse();
             if (ToolRunner.Run("lodctr", "/R", response))
             {
                 response.Output = response.Message;

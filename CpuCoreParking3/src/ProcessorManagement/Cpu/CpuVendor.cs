@@ -4,7 +4,6 @@ namespace Processor.Management.Cpu
     {
         Unknown,
         Intel,
-        Amd,
-        AMD = Amd
+        Amd
     }
 }

@@ -63,7 +63,7 @@ namespace Processor.Management.Power
             Run("/setactive SCHEME_CURRENT");
         }
 
-        public void SetActiveSchemeG(Guid schemeGuid)
+        public void SetActiveScheme(Guid schemeGuid)
         {
             Run("/setactive " + schemeGuid);
         }

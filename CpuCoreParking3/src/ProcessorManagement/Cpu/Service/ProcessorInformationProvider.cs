@@ -94,7 +94,7 @@ namespace Processor.Management.Cpu.Service
                 {
                     Success = true,
                     CpuCacheL1Data = "n/a", CpuCacheL1DataWays = "n/a",
-                    CpuCacheL1Instaruction = "n/a", CpuCacheL1InstaructionWays = "n/a",
+                    CpuCacheL1Instruction = "n/a", CpuCacheL1InstructionWays = "n/a",
                     CpuCacheL2 = "n/a", CpuCacheL2Ways = "n/a",
                     CpuCacheL3 = "n/a", CpuCacheL3Ways = "n/a"
                 };
@@ -238,8 +238,8 @@ namespace Processor.Management.Cpu.Service
                 }
                 else if (level == 1 && type == 2)
                 {
-                    response.CpuCacheL1Instaruction = size;
-                    response.CpuCacheL1InstaructionWays = waysText;
+                    response.CpuCacheL1Instruction = size;
+                    response.CpuCacheL1InstructionWays = waysText;
                 }
                 else if (level == 2)
                 {
@@ -259,8 +259,8 @@ namespace Processor.Management.Cpu.Service
             uint[] level1 = CpuBase.Cpuid(0x80000005);
             response.CpuCacheL1Data = CacheSizeText(level1[2] >> 24);
             response.CpuCacheL1DataWays = $"{(level1[2] >> 16) & 0xFF}-way";
-            response.CpuCacheL1Instaruction = CacheSizeText(level1[3] >> 24);
-            response.CpuCacheL1InstaructionWays = $"{(level1[3] >> 16) & 0xFF}-way";
+            response.CpuCacheL1Instruction = CacheSizeText(level1[3] >> 24);
+            response.CpuCacheL1InstructionWays = $"{(level1[3] >> 16) & 0xFF}-way";
 
             uint[] level23 = CpuBase.Cpuid(0x80000006);
             response.CpuCacheL2 = CacheSizeText(level23[2] >> 16);

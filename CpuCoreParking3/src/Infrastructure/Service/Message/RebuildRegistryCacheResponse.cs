@@ -2,7 +2,7 @@ using MelneZo.CommonTypes;
 
 namespace Melnezo.Quickcpu.Infrastructure.Service.Message
 {
-    public class RebuildRegistyCacheResponse : Response
+    public class RebuildRegistryCacheResponse : Response
     {
         public string Output { get; set; }
     }
